@@ -185,19 +185,19 @@ namespace Titanium.Web.Proxy
 
         /// <summary>
         /// A connection to the origin, through the upstream proxy when one is given: plain HTTP is
-        /// sent to the proxy itself, anything else goes through a CONNECT tunnel.
+        /// sent to the proxy itself, HTTPS goes through a CONNECT tunnel. With tls, TLS to the origin.
         /// </summary>
-        private Stream Connect(Uri target, IExternalProxy upstream, bool secure)
+        private Stream Connect(Uri target, IExternalProxy upstream, bool tls)
         {
             TcpClient connection = upstream == null ? new TcpClient(target.Host, target.Port) : new TcpClient(upstream.HostName, upstream.Port);
             Stream stream = connection.GetStream();
-            if (upstream != null && (target.Scheme == Uri.UriSchemeHttps || !secure))
+            if (upstream != null && target.Scheme == Uri.UriSchemeHttps)
             {
                 Write(stream, "CONNECT " + target.Authority + " HTTP/1.1\r\nHost: " + target.Authority + "\r\n\r\n");
                 List<string> head = ReadHead(stream);
                 if (head == null || head[0].Split(' ')[1] != "200") throw new IOException("The upstream proxy refused the tunnel.");
             }
-            if (!secure || target.Scheme != Uri.UriSchemeHttps) return stream;
+            if (!tls || target.Scheme != Uri.UriSchemeHttps) return stream;
             SslStream ssl = new SslStream(stream, false, (sender, certificate, chain, errors) => Validate(target.Host, certificate, chain, errors));
             ssl.AuthenticateAsClient(target.Host);
             return ssl;
