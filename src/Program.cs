@@ -99,7 +99,7 @@ internal static class Program {
             TextWriter errors = Console.Error;
             // Writes happen on a background thread joined for at most 250 ms, so a blocked or
             // closed stdout/stderr pipe cannot stop the process from returning exit code 1.
-            Thread fatality = new Thread(delegate () {
+            Thread reporter = new Thread(delegate () {
                 try {
                     output.WriteLine(summary); output.Flush();
                 } catch (IOException) {
@@ -111,9 +111,9 @@ internal static class Program {
                 } catch (ObjectDisposedException) {
                 }
             });
-            fatality.IsBackground = true;
-            fatality.Start();
-            fatality.Join(250);
+            reporter.IsBackground = true;
+            reporter.Start();
+            reporter.Join(250);
             return 1;
         }
     }
@@ -126,7 +126,7 @@ internal static class Program {
         }
         if (options.Command == "run")
             return Run(options, authentication);
-        bool exportCertificate = options.Command == "cert-export" || options.Command == "cert-trust" ||
+        bool certificateCommand = options.Command == "cert-export" || options.Command == "cert-trust" ||
             options.Command == "cert-untrust";
         bool doctor = options.Command == "doctor";
         // A proxy server is built here only to load the root certificate from the state directory;
@@ -136,9 +136,9 @@ internal static class Program {
             X509Certificate2 certificate = server.CertificateManager.RootCertificate;
             // The command is checked after the certificate loads, so an unknown command still
             // creates or reads certificate state before failing.
-            if (!exportCertificate && !doctor)
+            if (!certificateCommand && !doctor)
                 throw new ArgumentException("Unknown command: " + options.Command);
-            if (exportCertificate) {
+            if (certificateCommand) {
                 if (options.Command == "cert-export") {
                     if (options.Output == null)
                         throw new ArgumentException("cert export requires --out <file.cer>.");
