@@ -29,7 +29,7 @@ namespace Dralavan.Proxy
         private static ProxySettings Access(ProxySettings value, bool configuredFlags = true)
         {
             // Four entries: flags, proxy server, bypass list and auto-config URL, in that order.
-            int size = Marshal.SizeOf(typeof(Option)), previousError;
+            int size = Marshal.SizeOf(typeof(Option)), error;
             IntPtr options = Marshal.AllocHGlobal(size * 4); IntPtr[] strings = new IntPtr[3];
             // Counts the entries actually marshalled, so the finally block never reads slots that
             // were never written.
@@ -51,12 +51,12 @@ namespace Dralavan.Proxy
                 int length = list.Size;
                 if (!(value == null ? Query(IntPtr.Zero, 75, ref list, ref length) : Set(IntPtr.Zero, 75, ref list, length)))
                 {
-                    previousError = Marshal.GetLastWin32Error();
+                    error = Marshal.GetLastWin32Error();
                     // ERROR_INVALID_PARAMETER (87) on the UI flags option leads to one retry with
                     // option 1. That retry passes configuredFlags false, so it cannot recurse
                     // again.
-                    if (value == null && configuredFlags && previousError == 87) return Access(null, false);
-                    throw new System.ComponentModel.Win32Exception(previousError, "Unable to access WinINET proxy settings.");
+                    if (value == null && configuredFlags && error == 87) return Access(null, false);
+                    throw new System.ComponentModel.Win32Exception(error, "Unable to access WinINET proxy settings.");
                 }
                 if (value != null)
                 {
